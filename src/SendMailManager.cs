@@ -53,8 +53,11 @@ namespace sendho
                 client.UseDefaultCredentials = false;
                 client.Credentials = cred;
                 // Idle SMTP connections are released after one second, so they do not linger once
-                // a send is done.
-                client.ServicePoint.MaxIdleTime = 1000;
+                // a send is done. Mono has no SmtpClient.ServicePoint, so it is skipped there.
+                if (Type.GetType("Mono.Runtime") == null)
+                {
+                    client.ServicePoint.MaxIdleTime = 1000;
+                }
                 client.EnableSsl = true;
                 m.From = mfrom;
                 m.Subject = strMailTitle;
