@@ -40,8 +40,7 @@ namespace sendho
 
             using (MailMessage m = new MailMessage())
             {
-                // The display name is fixed here. The MailFromDisplayName ini value is not used.
-                MailAddress mfrom = new MailAddress(param["MailFrom"].ToString(), "システム管理");
+                MailAddress mfrom = new MailAddress(param["MailFrom"].ToString(), param["MailFromDisplayName"].ToString());
                 client.Host = param["MailServer"].ToString();
                 // SMTPサーバ
                 if(param["MailServerPort"].ToString() != "")
