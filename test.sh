@@ -35,9 +35,10 @@ if [ ! -f "$RUN/cert.pem" ]; then
     cert-sync --user "$RUN/cert.pem" >/dev/null
 fi
 port=$(sed -n 's/^MailServerPort=\([0-9]*\).*/\1/p' src/SendHO.ini)
-if ! (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
+smtp_up() { (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; }
+if ! smtp_up; then
     nohup /usr/bin/python3 stubs/smtpd.py src/SendHO.ini "$RUN" >"$RUN/smtpd.log" 2>&1 &
-    for _ in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
+    for _ in $(seq 50); do smtp_up && break; sleep 0.2; done
 fi
 
 dotnet test tests/SendHO.Tests

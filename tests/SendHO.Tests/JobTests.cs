@@ -26,16 +26,16 @@ namespace sendho
             Seed();
             string dir = RunSendHO(null);
 
-            string today = DateTime.Now.ToString("yyyyMMdd");
+            DateTime now = DateTime.Now;
             MimeMessage mail = MimeMessage.Load(Directory.GetFiles(NewMail).Single());
             string[] rcpt = mail.Headers["X-RcptTo"].Split(',').Select(a => a.Trim()).OrderBy(a => a).ToArray();
             Assert.Equal(new[] { "sato@example.com", "yamada@example.com" }, rcpt);
             Assert.Empty(mail.To);
             Assert.Equal(IniValue("MailFromDisplayName"), mail.From.Mailboxes.Single().Name);
-            Assert.Equal(DateTime.Now.ToString("yyyy年MM月dd日") + "　対応履歴データ", mail.Subject);
+            Assert.Equal(now.ToString("yyyy年MM月dd日") + "　対応履歴データ", mail.Subject);
 
             MimePart csv = mail.Attachments.OfType<MimePart>().Single();
-            Assert.Equal("対応履歴_" + today + ".csv", csv.FileName);
+            Assert.Equal("対応履歴_" + now.ToString("yyyyMMdd") + ".csv", csv.FileName);
             MemoryStream bytes = new MemoryStream();
             csv.Content.DecodeTo(bytes);
             string[] lines = Encoding.GetEncoding("shift_jis").GetString(bytes.ToArray()).Split('\n');
