@@ -38,6 +38,7 @@ namespace sendho
             SmtpClient client = new SmtpClient();
             NetworkCredential cred = new System.Net.NetworkCredential(param["MailUser"].ToString(), param["MailPass"].ToString());
 
+            using (client)
             using (MailMessage m = new MailMessage())
             {
                 MailAddress mfrom = new MailAddress(param["MailFrom"].ToString(), param["MailFromDisplayName"].ToString());
@@ -108,8 +109,8 @@ namespace sendho
                 }
                 try
                 {
-                    // The SmtpClient is not disposed, though the using block does dispose the
-                    // message and releases the attachment file handles.
+                    // The using blocks dispose the client and the message, which releases the
+                    // attachment file handles.
                     client.Send(m);
                 }
                 catch (Exception ex)
