@@ -312,8 +312,8 @@ namespace sendho
             }
             // The name holds only the date, for example 対応履歴_20240501.csv. The per-run folder
             // keeps runs on the same day apart.
-            string csvnmae = "対応履歴_" + datenow.ToString("yyyyMMdd") + ".csv";
-            CSVUtil.writeCsv(dtCsv, csvnmae, Temp_Folder);
+            string csvName = "対応履歴_" + datenow.ToString("yyyyMMdd") + ".csv";
+            CSVUtil.writeCsv(dtCsv, csvName, Temp_Folder);
 
             //　メールデータシート
             DataTable dtMail = GetMailInfo();
@@ -336,7 +336,7 @@ namespace sendho
             StringBuilder strMailBody = new StringBuilder("");
             strMailBody.Append(datenow.ToString("yyyy年MM月dd日") + "　対応履歴データ");
             string[] fileArray = new string[1];
-            fileArray[0] = Temp_Folder + csvnmae;
+            fileArray[0] = Temp_Folder + csvName;
             // A send failure is logged inside SendMail and returned as a string that is ignored
             // here, so the folder below is still deleted.
             sendMail.SendMail(null, strMailTitle.ToString(), strMailBody.ToString(), null, MailToaddr, fileArray, IniValues);
