@@ -69,7 +69,7 @@ namespace sendho
                 // This is null unless OpenTransaction was called, and then the command runs
                 // outside any transaction.
                 this._command.Transaction = this._trans;
-                this._command.CommandText = sql.ToString();
+                this._command.CommandText = sql;
 
                 NpgsqlDataAdapter da = new NpgsqlDataAdapter();
 

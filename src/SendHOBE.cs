@@ -232,7 +232,7 @@ namespace sendho
                 // The first match wins.
                 if (aryArrayList[i, 0].Equals(strIndexValue))
                 {
-                    titleName = aryArrayList[i, 1].ToString();
+                    titleName = aryArrayList[i, 1];
                     break;
                 }
             }

@@ -219,7 +219,7 @@ namespace sendho
             }
             // Read once so that the folder name, the file name, the subject and the body all carry
             // the same moment.
-            DateTime datenow = DateTime.Now.ToLocalTime();
+            DateTime datenow = DateTime.Now;
 
             // The seconds-level timestamp gives each run its own subfolder, for example
             // temp\20240501093000\. Two runs in the same second would share one folder.
